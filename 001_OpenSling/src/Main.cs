@@ -2,6 +2,8 @@ using BoneLib;
 using MelonLoader;
 using UnityEngine;
 
+[assembly: MelonInfo(typeof(OpenSling.Main), "OpenSling", "1.0.0", "OpenSling")]
+
 namespace OpenSling;
 
 public sealed class Main : MelonMod

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
-using Il2CppInterop.Runtime.Injection;
 using MelonLoader;
 using UnityEngine;
 using Object = UnityEngine.Object;

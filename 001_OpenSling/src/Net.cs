@@ -17,6 +17,9 @@ internal static class Net
 
     private static ISlingNetwork Link => SlingNet.Network;
 
+    /// <summary>A networking module has registered.</summary>
+    internal static bool FusionAvailable => Link != null;
+
     internal static bool InServer
     {
         get { try { return Link != null && Link.InServer; } catch { return false; } }

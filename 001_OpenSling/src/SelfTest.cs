@@ -12,6 +12,7 @@ using MelonLoader;
 using MelonLoader.Utils;
 using UnityEngine;
 using Object = UnityEngine.Object;
+using Random = UnityEngine.Random;
 
 namespace OpenSling;
 

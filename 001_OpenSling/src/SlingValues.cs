@@ -14,7 +14,6 @@ namespace OpenSling
         LeatherPadded
     }
 
-    internal enum SlingMode { Auto, Always, Never }
     internal enum SlingAttach { Both, FrontOnly, BackOnly }
     internal enum SwivelShow { Both, FrontOnly, BackOnly, None }
 }

@@ -8,9 +8,10 @@ using LabFusion.Entities;
 using LabFusion.Marrow.Extenders;
 using LabFusion.Player;
 using LabFusion.Utilities;
-using LabFusion.Marrow.Integration;
 using Il2CppSLZ.Marrow;
 using OpenSling;
+
+[assembly: MelonInfo(typeof(OpenSlingFusion.Main), "OpenSlingFusion", "1.0.0", "OpenSling")]
 
 namespace OpenSlingFusion;
 
