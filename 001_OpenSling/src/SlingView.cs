@@ -503,12 +503,13 @@ internal sealed class SlingView {
             loop.Add(c[end] + (then * Mathf.Cos(a) - gunSide * Mathf.Sin(a)) * bar);
             across.Add(planeSide);
         }
-        for (int i = end; i >= 0 && i < n; i += dir) {
+        for (int i = end + dir; i >= 0 && i < n; i += dir) {
             float d = Mathf.Abs(along[i] - along[end]);
             if (d > fold) break;
             float lift = Mathf.Lerp(bar, 0.00175f, d / fold);
             // After the half circle, the folded end runs back under the strap, pulled from bar
-            // toward the strip thickness.
+            // toward the strip thickness. It starts one sample in: the tip's own point is where the
+            // half circle ended.
             loop.Add(c[i] - normals[i] * lift);
             across.Add(sides[i]);
         }
