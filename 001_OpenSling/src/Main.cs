@@ -24,10 +24,13 @@ public sealed class Main : MelonMod
         Settings.Create();
         GunStore.Load();
         Settings.BuildMenu();
+        SelfTest.OnInit();
         // Slings belong to the scene, so they are dropped both when a level loads and when it
         // unloads.
         Hooking.OnLevelLoaded += _ => SlingManager.Clear();
         Hooking.OnLevelUnloaded += SlingManager.Clear;
+        // With its flag file present, the self test starts from the level load.
+        Hooking.OnLevelLoaded += _ => SelfTest.OnLevelLoaded();
         Log.Msg("Loaded. BoneMenu > OpenSling.");
     }
 
@@ -36,9 +39,14 @@ public sealed class Main : MelonMod
         SlingManager.Update();
         GunStore.SaveIfDirty();
         Net.Tick();
+        SelfTest.DriveInput();
     }
 
-    public override void OnFixedUpdate() => SlingManager.FixedUpdate();
+    public override void OnFixedUpdate()
+    {
+        SlingManager.FixedUpdate();
+        SelfTest.FixedTick();
+    }
     public override void OnLateUpdate() => SlingManager.LateUpdate();
 
     /// <summary>

@@ -30,7 +30,7 @@ internal sealed class Game : IDisposable
     }
 
     /// <summary>The game starts again on the same UserData, as the next run would.</summary>
-    public void Start(bool fusion = false)
+    public void Start(bool fusion = false, string level = Scene.Baseline)
     {
         Reset();
         Host.Start(UserData);
@@ -38,7 +38,7 @@ internal sealed class Game : IDisposable
         Host.LoadMods(fusion
             ? new[] { typeof(Main).Assembly, typeof(OpenSlingFusion.Main).Assembly }
             : new[] { typeof(Main).Assembly });
-        Host.LoadLevel(Scene.Baseline);
+        Host.LoadLevel(level);
         Host.Run(1f);
     }
 
