@@ -122,74 +122,54 @@ namespace BoneLib.BoneMenu
 
         public FloatElement CreateFloat(string name, Color color, float startValue, float increment, float minValue,
             float maxValue, Action<float> callback)
-            => Add(new FloatElement(name, color, startValue, increment, minValue, maxValue, callback));
+            => Add(new FloatElement(name, color, startValue, minValue, maxValue, callback));
 
         public FunctionElement CreateFunction(string name, Color color, Action callback)
             => Add(new FunctionElement(name, color, callback));
     }
 
-    public sealed class BoolElement : Element
+    public abstract class ValueElement<T> : Element
     {
-        private readonly Action<bool> _callback;
-        internal BoolElement(string name, Color color, bool value, Action<bool> callback) : base(name, color)
+        private readonly Action<T> _callback;
+        protected ValueElement(string name, Color color, T value, Action<T> callback) : base(name, color)
         {
             Value = value;
             _callback = callback;
         }
 
-        public bool Value { get; set; }
+        public T Value { get; set; }
+        protected virtual T Bound(T value) => value;
 
-        /// <summary>Stand-in only: the user flips the toggle to this value.</summary>
-        public void Set(bool value)
+        /// <summary>Stand-in only: the user sets the element to this value.</summary>
+        public void Set(T value)
         {
-            Value = value;
-            _callback?.Invoke(value);
-        }
-    }
-
-    public sealed class EnumElement : Element
-    {
-        private readonly Action<Enum> _callback;
-        internal EnumElement(string name, Color color, Enum value, Action<Enum> callback) : base(name, color)
-        {
-            Value = value;
-            _callback = callback;
-        }
-
-        public Enum Value { get; set; }
-
-        /// <summary>Stand-in only: the user picks this value.</summary>
-        public void Set(Enum value)
-        {
-            Value = value;
-            _callback?.Invoke(value);
-        }
-    }
-
-    public sealed class FloatElement : Element
-    {
-        private readonly Action<float> _callback;
-        internal FloatElement(string name, Color color, float value, float increment, float min, float max,
-            Action<float> callback) : base(name, color)
-        {
-            Value = value;
-            Increment = increment;
-            MinValue = min;
-            MaxValue = max;
-            _callback = callback;
-        }
-
-        public float Value { get; set; }
-        public float Increment { get; }
-        public float MinValue { get; }
-        public float MaxValue { get; }
-
-        /// <summary>Stand-in only: the user steps the value to this one, within the bounds.</summary>
-        public void Set(float value)
-        {
-            Value = Mathf.Clamp(value, MinValue, MaxValue);
+            Value = Bound(value);
             _callback?.Invoke(Value);
         }
+    }
+
+    public sealed class BoolElement : ValueElement<bool>
+    {
+        internal BoolElement(string name, Color color, bool value, Action<bool> callback) : base(name, color, value, callback) { }
+    }
+
+    public sealed class EnumElement : ValueElement<Enum>
+    {
+        internal EnumElement(string name, Color color, Enum value, Action<Enum> callback) : base(name, color, value, callback) { }
+    }
+
+    public sealed class FloatElement : ValueElement<float>
+    {
+        private readonly float _min, _max;
+        internal FloatElement(string name, Color color, float value, float min, float max, Action<float> callback)
+            : base(name, color, value, callback)
+        {
+            _min = min;
+            _max = max;
+        }
+
+        /// <summary>The user steps the value only within the bounds.</summary>
+        protected override float Bound(float value) => Mathf.Clamp(value, _min, _max);
     }
 
     public sealed class FunctionElement : Element

@@ -31,7 +31,6 @@ public static class Host
     private static float _levelReadyAt;
     private static bool _quitDone;
 
-    public static IReadOnlyList<MelonMod> Mods => Loaded;
     public static bool Loading { get; private set; }
     public static bool Quitting => Application.QuitRequested;
 
@@ -124,7 +123,7 @@ public static class Host
         {
             var (title, build) = Levels[_loadingLevel];
             build();
-            SceneStreamer.Session.Level = new LevelCrate { Barcode = new Barcode(_loadingLevel), Title = title };
+            SceneStreamer.Session.Level = new LevelCrate { Barcode = new Barcode(_loadingLevel) };
             Loading = false;
             Hook(() => Hooking.LevelLoaded(new LevelInfo { barcode = _loadingLevel, title = title }));
         }

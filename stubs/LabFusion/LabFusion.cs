@@ -75,7 +75,6 @@ namespace LabFusion.Network.Serialization
 
     public interface INetSerializer
     {
-        bool IsReader { get; }
         void SerializeValue(ref byte value);
         void SerializeValue(ref ushort value);
         void SerializeValue(ref float value);
@@ -93,7 +92,7 @@ namespace LabFusion.Network.Serialization
         public NetStream() { _data = new MemoryStream(); _writer = new BinaryWriter(_data); }
         public NetStream(byte[] bytes) { _data = new MemoryStream(bytes); _reader = new BinaryReader(_data); }
 
-        public bool IsReader => _reader != null;
+        private bool IsReader => _reader != null;
         public byte[] ToArray() => _data.ToArray();
 
         public void SerializeValue(ref byte value) { if (IsReader) value = _reader.ReadByte(); else _writer.Write(value); }
@@ -140,7 +139,7 @@ namespace LabFusion.Network
         public sealed class SkipHandleWhileLoadingAttribute : Attribute { }
     }
 
-    public enum RelayType { None, ToServer, ToClients, ToOtherClients, ToClient }
+    public enum RelayType { ToOtherClients }
     public enum NetworkChannel { Reliable, Unreliable }
 
     public readonly struct MessageRoute

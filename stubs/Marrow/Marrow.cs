@@ -133,7 +133,6 @@ namespace Il2CppSLZ.Marrow.Warehouse
     public sealed class LevelCrate
     {
         public Barcode Barcode;
-        public string Title;
     }
 }
 

@@ -165,7 +165,6 @@ namespace MelonLoader
 
     public sealed class MelonPreferences_Entry<T> : MelonPreferences_Entry
     {
-        public T DefaultValue { get; }
         public T Value { get; set; }
 
         internal MelonPreferences_Entry(string identifier, T defaultValue, string description, bool hidden)
@@ -173,7 +172,7 @@ namespace MelonLoader
             Identifier = identifier;
             Description = description;
             IsHidden = hidden;
-            DefaultValue = Value = defaultValue;
+            Value = defaultValue;
         }
 
         internal override string Text => Convert.ToString(Value, CultureInfo.InvariantCulture)!.ToLowerInvariant();

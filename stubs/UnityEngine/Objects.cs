@@ -7,9 +7,9 @@ using Il2CppInterop.Runtime.InteropTypes.Arrays;
 namespace UnityEngine;
 
 [Flags]
-public enum HideFlags { None = 0, HideInHierarchy = 1, DontSave = 52, DontUnloadUnusedAsset = 32 }
+public enum HideFlags { None = 0, DontUnloadUnusedAsset = 32 }
 
-public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+public enum PrimitiveType { Sphere, Cube }
 
 public class Object : Il2CppObjectBase
 {
@@ -208,7 +208,6 @@ public sealed class Transform : Component
 
     public Vector3 forward => rotation * Vector3.forward;
     public Vector3 up => rotation * Vector3.up;
-    public Vector3 right => rotation * Vector3.right;
 
     public Vector3 TransformPoint(Vector3 p)
     {

@@ -7,7 +7,7 @@ using Il2CppInterop.Runtime.InteropTypes.Arrays;
 namespace UnityEngine;
 
 public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-public enum ForceMode { Force, Acceleration, Impulse, VelocityChange }
+public enum ForceMode { Force, Acceleration }
 
 public struct RaycastHit
 {
@@ -190,40 +190,27 @@ public sealed class Rigidbody : Component
     public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
     public Vector3 worldCenterOfMass => transform.position;
 
-    /// <summary>Stand-in only: the force and the torque (about the centre of mass) applied in the
-    /// current physics step, in newtons.</summary>
+    /// <summary>Stand-in only: the force applied in the current physics step, in newtons.</summary>
     public Vector3 StepForce { get; private set; }
-    public Vector3 StepTorque { get; private set; }
-    internal void ClearForces() => StepForce = StepTorque = Vector3.zero;
+    internal void ClearForces() => StepForce = Vector3.zero;
 
     public Vector3 GetPointVelocity(Vector3 p) => velocity + Vector3.Cross(angularVelocity, p - worldCenterOfMass);
 
-    public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force) => StepForce += AsForce(force, mode);
+    public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
+        => StepForce += mode == ForceMode.Acceleration ? force * mass : force;
 
-    public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode = ForceMode.Force)
-    {
-        var f = AsForce(force, mode);
-        StepForce += f;
-        StepTorque += Vector3.Cross(position - worldCenterOfMass, f);
-    }
-
-    private Vector3 AsForce(Vector3 f, ForceMode mode) => mode switch
-    {
-        ForceMode.Acceleration => f * mass,
-        ForceMode.Impulse => f / Time.fixedDeltaTime,
-        ForceMode.VelocityChange => f * mass / Time.fixedDeltaTime,
-        _ => f
-    };
+    public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode = ForceMode.Force) => AddForce(force, mode);
 }
 
 public static class Physics
 {
     public static Vector3 gravity { get; set; } = new(0f, -9.81f, 0f);
-    public static bool queriesHitTriggers { get; set; } = true;
 
+    /// <summary>Live, enabled, active colliders on the mask's layers; triggers unless told to ignore them
+    /// (the engine's global default hits them).</summary>
     private static IEnumerable<Collider> Candidates(int mask, QueryTriggerInteraction q)
     {
-        bool triggers = q == QueryTriggerInteraction.Collide || (q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
+        bool triggers = q != QueryTriggerInteraction.Ignore;
         foreach (var c in Collider.All)
             if (!c.WasCollected && c.enabled && c.gameObject.activeInHierarchy
                 && (mask & (1 << c.gameObject.layer)) != 0 && (triggers || !c.isTrigger))
