@@ -34,4 +34,13 @@ public class GunSetupFileTests
         Host.Run(1f);
         Assert.DoesNotContain(Scene.RifleCrate, game.FileText("OpenSling_Guns.json"));
     }
+
+    [Fact]
+    public void AFileThatIsNotJsonIsReportedAndEveryGunUsesTheDefaults()
+    {
+        using var game = new Game(false, ("OpenSling_Guns.json", "{ not json"));
+        Assert.Contains(MelonLoader.MelonLogger.Lines, l => l.StartsWith("[OpenSling] [Warning] Couldn't read"));
+        Game.AutoSlingOn();
+        Assert.True(Game.SlingOf(Game.Rifle).Config.IsDefault);
+    }
 }

@@ -49,8 +49,10 @@ public class MenuTests
     [Fact]
     public void ASettingsFileFromBeforeTheVersionEntryHasAutoSlingTurnedOffOnce()
     {
-        using var game = new Game(false, ("MelonPreferences.cfg", "[OpenSling]\nAutoSling = true\n"));
+        using var game = new Game(false, ("MelonPreferences.cfg", "[OpenSling]\nAutoSling = true\nDefaultStyle = 42\n"));
         Assert.False(Settings.AutoSling.Value);
+        // A style number out of range reads as Black.
+        Assert.Equal(SlingStyle.Black, Game.Menu.Get<EnumElement>("Default Style").Value);
         Assert.Contains("SettingsVersion = 2", game.FileText("MelonPreferences.cfg"));
 
         Game.Menu.Get<BoolElement>("Auto Sling Guns").Set(true);

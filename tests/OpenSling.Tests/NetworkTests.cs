@@ -131,6 +131,17 @@ public class NetworkTests
     }
 
     [Fact]
+    public void ABurstOfReceivedMessagesIsCutAt512()
+    {
+        using var game = new Game(fusion: true);
+        Networked(owner: false);
+        Game.AutoSlingOn();
+        for (int i = 1; i <= 600; i++) Receive(new GunConfig { Length = 1f + i * 0.001f });
+        Host.Frame();
+        Assert.Equal(1.512f, Game.SlingOf(Game.Rifle).Config.Length, 4);
+    }
+
+    [Fact]
     public void LeavingTheServerForgetsOtherPlayersSetups()
     {
         using var game = new Game(fusion: true);

@@ -41,6 +41,19 @@ public class RopeTests
     }
 
     [Fact]
+    public void FarFromThePlayerTheRopeStillRestsOnTheGround()
+    {
+        using var game = new Game();
+        var ground = new GameObject("Far Ground");
+        ground.transform.position = new Vector3(40f, -1f, 0f);
+        ground.AddComponent<BoxCollider>().size = new Vector3(10f, 2f, 10f);
+        var far = Game.Spawn(Scene.Rifle(), new Vector3(40f, 0.2f, 0f));
+        Game.AutoSlingOn();
+        Host.Run(3f);
+        Assert.InRange(Game.SlingOf(far).P.Min(p => p.y), Sling.Radius - 0.002f, Sling.Radius + 0.004f);
+    }
+
+    [Fact]
     public void KeepsOffItself()
     {
         using var game = new Game();

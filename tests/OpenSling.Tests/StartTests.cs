@@ -47,8 +47,12 @@ public class StartTests
         var shortGo = Scene.Rifle("test.short-rifle");
         shortGo.transform.localScale = Vector3.one * 0.35f;
         var shortGun = Game.Spawn(shortGo, new Vector3(1f, 0.5f, 2f));
+        var toolGo = Scene.Rifle("test.multitool");
+        toolGo.GetComponent<Il2CppSLZ.Marrow.Pool.Poolee>().SpawnableCrate.Tags.Add("Utility");
+        var tool = Game.Spawn(toolGo, new Vector3(-1f, 0.5f, 2f));
         Game.AutoSlingOn();
         Assert.NotNull(Game.SlingOf(Game.Rifle));
+        Assert.Null(Game.SlingOf(tool));
         Assert.Null(Game.SlingOf(core));
         Assert.Null(Game.SlingOf(shortGun));
 
@@ -76,7 +80,13 @@ public class StartTests
         Assert.Null(Game.SlingOf(Game.Rifle));
         Game.Menu.Get<BoolElement>("Enabled").Set(true);
         Host.Run(1.5f);
-        Assert.NotNull(Game.SlingOf(Game.Rifle));
+        var view = Game.SlingOf(Game.Rifle).ViewRoot;
+
+        // A gun that is gone takes its sling with it.
+        UnityEngine.Object.Destroy(Game.Rifle.gameObject);
+        Host.Run(1.1f);
+        Assert.Equal(0, SlingManager.Count);
+        Assert.True(view == null);
     }
 
     [Fact]
