@@ -152,7 +152,7 @@ namespace LabFusion.Network
     public sealed class ReceivedMessage
     {
         public PlayerID Sender { get; }
-        public byte[] Bytes { get; }
+        internal byte[] Bytes { get; }
         internal ReceivedMessage(PlayerID sender, byte[] bytes) { Sender = sender; Bytes = bytes; }
 
         public T ReadData<T>() where T : INetSerializable, new()
@@ -169,7 +169,7 @@ namespace LabFusion.Network
         public static readonly List<(Type Handler, MessageRoute Route, byte[] Bytes)> Sent = new();
 
         /// <summary>The player that messages are delivered as coming from.</summary>
-        public static readonly PlayerID OtherPlayer = new(1);
+        private static readonly PlayerID OtherPlayer = new(1);
 
         internal static void Reset() => Sent.Clear();
 

@@ -72,7 +72,7 @@ namespace MelonLoader
         /// <summary>What the file held when it was read: category/entry to text.</summary>
         private static Dictionary<string, string> _stored;
 
-        public static string FilePath => Path.Combine(MelonEnvironment.UserDataDirectory, "MelonPreferences.cfg");
+        private static string FilePath => Path.Combine(MelonEnvironment.UserDataDirectory, "MelonPreferences.cfg");
 
         internal static void Reset()
         {
