@@ -56,7 +56,7 @@ namespace OpenSling
                 BackForward = c.BackForward, BackUp = c.BackUp,
                 Length = c.Length, Width = c.Width,
                 RollFront = c.RollFront, RollBack = c.RollBack,
-                Swivels = c.Swivels,
+                Swivels = c.Swivels, HideFront = c.HideFront, HideBack = c.HideBack, Attach = (byte)c.Attach,
             }, new MessageRoute(RelayType.ToOtherClients, NetworkChannel.Reliable));
         }
 
@@ -92,15 +92,15 @@ namespace OpenSling
     internal sealed class SlingConfigData : INetSerializable
     {
         public ushort Entity;
-        public byte Mode, Style;
+        public byte Mode, Style, Attach;
         public float FrontForward, FrontUp, BackForward, BackUp, Length, Width, RollFront, RollBack;
-        public bool Swivels = true;
+        public bool Swivels = true, HideFront, HideBack;
 
         /// <summary>
-        /// 2 bytes for the entity ID, 1 each for Mode and Style, 4 each for the eight floats and 1
-        /// for the bool, giving 37. Keep this in step with Serialize.
+        /// 2 bytes for the entity ID, 1 each for Mode, Style and Attach, 4 each for the eight floats
+        /// and 1 for each of the three bools, giving 40. Keep this in step with Serialize.
         /// </summary>
-        public int? GetSize() => 2 + 2 + 4 * 8 + 1;
+        public int? GetSize() => 2 + 3 + 4 * 8 + 3;
 
         public void Serialize(INetSerializer s)
         {
@@ -116,6 +116,9 @@ namespace OpenSling
             s.SerializeValue(ref RollFront);
             s.SerializeValue(ref RollBack);
             s.SerializeValue(ref Swivels);
+            s.SerializeValue(ref HideFront);
+            s.SerializeValue(ref HideBack);
+            s.SerializeValue(ref Attach);
         }
     }
 
@@ -152,7 +155,7 @@ namespace OpenSling
                 BackForward = d.BackForward, BackUp = d.BackUp,
                 Length = d.Length, Width = d.Width,
                 RollFront = d.RollFront, RollBack = d.RollBack,
-                Swivels = d.Swivels,
+                Swivels = d.Swivels, HideFront = d.HideFront, HideBack = d.HideBack, Attach = (SlingAttach)d.Attach,
             };
             ushort id = d.Entity;
             // Applied later on the main loop via Drain, not on the receiving thread.

@@ -350,8 +350,9 @@ internal sealed class Sling
         float segNearby = Rest / (N - 1);
         float dtl = dt_.magnitude;
         // Only 45% of the excess is removed per step, so the eye lags the rope softly instead of
-        // jumping to it.
-        if (dtl > segNearby && dtl > 1e-5f) h.Eye += dt_ / dtl * ((dtl - segNearby) * 0.45f);
+        // jumping to it. Place (dt 0) lays the rope out from the eye afterwards, so there is no
+        // rope to pull toward yet.
+        if (dt > 0f && dtl > segNearby && dtl > 1e-5f) h.Eye += dt_ / dtl * ((dtl - segNearby) * 0.45f);
 
         // Keep the point its own distance from the bracket, on the outward
         // side, so the band hangs round it instead of dragging it back in.
