@@ -222,7 +222,7 @@ internal sealed class SlingView {
         // Frames must run before the normals below, because it fills sides to match pts.
         Frames(pts, acrossF, acrossB, dt);
         if (Mathf.Abs(lastTwist - twist0) > 1e-3f || (loopF - loopF0).sqrMagnitude > 1e-10f || (loopB - loopB0).sqrMagnitude > 1e-10f
-            || (swingF - swingF0).sqrMagnitude > 1e-10f || (swingB - swingB0).sqrMagnitude > 1e-10f) drawnKey = -1;
+            || (swingF - swingF0).sqrMagnitude > 1e-10f || (swingB - swingB0).sqrMagnitude > 1e-10f) Dirty();
 
         verts.Clear(); norms.Clear(); tris.Clear(); uvs.Clear();
         // along holds the cumulative arc length at each sample, in metres. Strip, Wrap, Stitches
@@ -475,7 +475,7 @@ internal sealed class SlingView {
             // The end points are never flattened, because they follow their attachments.
             float target = (i > 0 && i < 15 && s.Touching(i)) ? 1f : 0f;
             flat[i] = Mathf.MoveTowards(flat[i], target, dt * 5f);
-            if (flat[i] != target) drawnKey = -1;
+            if (flat[i] != target) Dirty();
         }
         for (int i = 1; i < n - 1; i++) {
             // Converts a sample index back to simulation points. With Sub = 2, sample 5 lies
