@@ -14,14 +14,14 @@ internal sealed class Sling
     public readonly string Barcode;
     public readonly string Title;
 
-    // Worn scabbard layout (gun-local pivots through the block ends)
+    // Fitted layout (gun-local pivots through the block ends)
     public Vector3 FrontBase, BackBase;          // block outer ends
     public Vector3 Fwd, Up;                      // gun-local axes (unit)
     public float BaseLength;                     // block itself, at scale 1
     public float GunLength;
     public readonly bool TooShort;
 
-    // Per-pistol config
+    // Per-gun config
     public GunConfig Config = new();
     public SlingStyle Style;
 
@@ -147,10 +147,9 @@ internal sealed class Sling
     private float fitMidU;
     private float fitReach;
 
-    // Where the band reaches down the mag and the slide. FrontF/BackF run along
-    // the gun's length, Rotation rolls around that axis: each end gets its own,
-    // so the band can sit high up the mag in front and sit back on the slide's
-    // groove behind, the way a real sling is kept off the front of the pistol.
+    // Where the band's ends sit on the gun. FrontF/BackF run along the gun's
+    // length, Rotation rolls around that axis: each end gets its own, so each
+    // swivel can sit where that gun's model has room for it.
     // The outward direction comes out of the ray that found the surface, because
     // normals lie around cylinders and a converging fan of them packs together.
     public float FrontF, BackF;
@@ -250,10 +249,9 @@ internal sealed class Sling
 
         // The front end sits 22% of the length back from the muzzle, kept between 6 and 30 cm.
         // Example: a 0.4 m gun puts it 8.8 cm back.
-        FrontF = maxF - Mathf.Clamp(GunLength * 0.22f, MaxStretch, 0.3f);
-        // MaxStretch is reused here as a 6% ratio. The back end sits 6% in from the rear, kept
-        // between 2 and 8 cm.
-        BackF = minF + Mathf.Clamp(GunLength * MaxStretch, 0.02f, 0.08f);
+        FrontF = maxF - Mathf.Clamp(GunLength * 0.22f, 0.06f, 0.3f);
+        // The back end sits 6% in from the rear, kept between 2 and 8 cm.
+        BackF = minF + Mathf.Clamp(GunLength * 0.06f, 0.02f, 0.08f);
         FrontBase = Surface(FrontF, 0f, out _);
         BackBase = Surface(BackF, 0f, out _);
 
@@ -278,8 +276,8 @@ internal sealed class Sling
         world = new Vector3[8];
         int k = 0;
         // The box's eight corners, each axis at ± half the extent.
-        for (int a = -1; a <= 1; a += 2) for (int b2 = -1; b2 <= 1; b2 += 2) for (int d = -1; d <= 1; d += 2)
-            world[k++] = t.TransformPoint(l + Vector3.Scale(e * 0.5f, new Vector3(a, b2, d)));
+        for (int a = -1; a <= 1; a += 2) for (int b = -1; b <= 1; b += 2) for (int d = -1; d <= 1; d += 2)
+            world[k++] = t.TransformPoint(l + Vector3.Scale(e * 0.5f, new Vector3(a, b, d)));
         return true;
     }
 
@@ -346,13 +344,13 @@ internal sealed class Sling
 
         // The rope stands for webbing whose length does not change underneath
         // it: on the near side the eye cannot run against the pull and open up.
-        Vector3 dt_ = P[ropeIdx] - h.Eye;
+        Vector3 toRope = P[ropeIdx] - h.Eye;
         float segNearby = Rest / (N - 1);
-        float dtl = dt_.magnitude;
+        float ropeDist = toRope.magnitude;
         // Only 45% of the excess is removed per step, so the eye lags the rope softly instead of
         // jumping to it. Place (dt 0) lays the rope out from the eye afterwards, so there is no
         // rope to pull toward yet.
-        if (dt > 0f && dtl > segNearby && dtl > 1e-5f) h.Eye += dt_ / dtl * ((dtl - segNearby) * 0.45f);
+        if (dt > 0f && ropeDist > segNearby && ropeDist > 1e-5f) h.Eye += toRope / ropeDist * ((ropeDist - segNearby) * 0.45f);
 
         // Keep the point its own distance from the bracket, on the outward
         // side, so the band hangs round it instead of dragging it back in.
@@ -360,9 +358,9 @@ internal sealed class Sling
         if (d0.sqrMagnitude < 1e-10f) d0 = dir;
         d0.Normalize();
         float pull = Vector3.Dot(d0, outward);
-        // StrapMass is reused here as the least outward lean (0.15). An eye tipped back toward the
-        // gun gets pushed outward until it leans at least that far.
-        if (pull < StrapMass) { var tilt = d0 + outward * (StrapMass - pull); d0 = tilt.normalized; }
+        // The least outward lean is 0.15. An eye tipped back toward the gun gets pushed outward
+        // until it leans at least that far.
+        if (pull < 0.15f) { var tilt = d0 + outward * (0.15f - pull); d0 = tilt.normalized; }
         // The eye is rebuilt at exactly HookLen from the pivot, so any drift from integration is
         // dropped.
         h.Eye = pivot + d0 * HookLen;
@@ -507,7 +505,7 @@ internal sealed class Sling
                 Vector3 w = T.TransformPoint(RemoteLocal[i]);
                 // Easing toward the owner's shape at 35% per step hides network jitter. Prev is
                 // set equal to P so no velocity builds up.
-                P[i] = Vector3.Lerp(P[i], w, EndGive);
+                P[i] = Vector3.Lerp(P[i], w, 0.35f);
                 Prev[i] = P[i];
             }
             P[0] = a; P[N - 1] = b;
@@ -591,9 +589,9 @@ internal sealed class Sling
         for (int pass = 0; pass < fit; pass++)
         {
             if (Length() <= Rest * 1.01f) break;
-            // Rigid ends allow only SwivelDrop (3%) over rest before counting as "over". Otherwise
-            // the limit is MaxStretch (6%).
-            bool over = Length() > Rest * (1f + (endGive == 0f ? SwivelDrop : MaxStretch));
+            // Rigid ends allow only 3% over rest before counting as "over". Otherwise the limit is
+            // MaxStretch (6%).
+            bool over = Length() > Rest * (1f + (endGive == 0f ? 0.03f : MaxStretch));
             // Once over, or with rigid ends, contact nodes lose their low weight and take a full
             // share of the length correction.
             if (over || endGive == 0f) System.Array.Clear(held, 0, N);   // stop buying stretch from hands
@@ -641,8 +639,8 @@ internal sealed class Sling
             }
         }
 
-        // Far past any real stretch: lay the rope out again.
-        if (Stretch > EndGive && !StrapHeld && !(Rb != null && Rb.isKinematic))
+        // Far past any real stretch (35%): lay the rope out again.
+        if (Stretch > 0.35f && !StrapHeld && !(Rb != null && Rb.isKinematic))
         {
             Place();
             Stretch = 0f;
@@ -810,8 +808,7 @@ internal sealed class Sling
         if (Held || Pulling) return;
 
         // Half the strap's weight hangs at each mount.
-        Vector3 weight = Physics.gravity * 0.075f;
-        // 0.075 kg is half of StrapMass, so the strap's weight splits evenly between the mounts.
+        Vector3 weight = Physics.gravity * (StrapMass * 0.5f);
         Rb!.AddForceAtPosition(weight, a, ForceMode.Force);
         Rb.AddForceAtPosition(weight, b, ForceMode.Force);
 
