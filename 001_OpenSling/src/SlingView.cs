@@ -49,11 +49,11 @@ internal sealed class SlingView {
     public void SetStyle(SlingStyle st) {
         if (st == style) return;
         style = st;
-        strapR.sharedMaterials = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<Material>(new[] {
+        strapR.sharedMaterials = new Il2CppReferenceArray<Material>(new[] {
             Materials.For(st), Materials.ThreadFor(st) });
         bool padded = st == SlingStyle.LeatherPadded;
         padR.gameObject.SetActive(padded);
-        if (padded) padR.sharedMaterials = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<Material>(
+        if (padded) padR.sharedMaterials = new Il2CppReferenceArray<Material>(
             new[] { Materials.Suede, Materials.Thread });
     }
 
@@ -90,10 +90,10 @@ internal sealed class SlingView {
     /// 15 spans between 16 simulated points, each split into Sub = 2 samples, plus the final point:
     /// 2 * 15 + 1 = 31 samples along the strip.
     /// </summary>
-    readonly Vector3[] pts = new Vector3[2 * 15 + 1];
-    readonly Vector3[] p = new Vector3[16];
+    readonly Vector3[] pts = new Vector3[Sub * (Sling.N - 1) + 1];
+    readonly Vector3[] p = new Vector3[Sling.N];
 
-    readonly Vector3[] drawnP = new Vector3[16];
+    readonly Vector3[] drawnP = new Vector3[Sling.N];
     Vector3 drawnFwd, drawnOutF, drawnOutB;
     float drawnWidth = -1f;
     int drawnKey = -1;
@@ -109,14 +109,14 @@ internal sealed class SlingView {
     readonly MeshBuf strapBuf = new MeshBuf(), metalBuf = new MeshBuf(), padBuf = new MeshBuf();
 
     Vector3[] sides = new Vector3[1];
-    float[] flat = new float[16];
+    float[] flat = new float[Sling.N];
     float[] flatW = new float[1];
-    readonly List<int> tt = new List<int>();
+    readonly List<int> threadTris = new List<int>();
     float uvLength = 0.2f;
     readonly List<Num.Vector3> loopPath = new List<Num.Vector3>();
 
-    Num.Vector3[] pC = new Num.Vector3[1], pS = new Num.Vector3[1], pU = new Num.Vector3[1];
-    float[] pW = new float[1], pH = new float[1];
+    Num.Vector3[] padCenters = new Num.Vector3[1], padSides = new Num.Vector3[1], padUps = new Num.Vector3[1];
+    float[] padWidths = new float[1], padHeights = new float[1];
     readonly List<Vector3> pv = new List<Vector3>();
     readonly List<Vector3> pn = new List<Vector3>();
     readonly List<Vector2> puv = new List<Vector2>();
@@ -137,11 +137,11 @@ internal sealed class SlingView {
         // how far the render frame falls between simulation steps, so the strip is not
         // redrawn at whole-step positions. The ends are skipped: they have to be exactly
         // where they are attached.
-        for (int i = 0; i < 16; i++)
+        for (int i = 0; i < Sling.N; i++)
             p[i] = Vector3.LerpUnclamped(s.Last[i], s.P[i], alpha);
         // The end points overwrite the interpolated values, so they track the attachment exactly
         // even when alpha is between steps.
-        p[0] = s.EndFront; p[15] = s.EndBack;
+        p[0] = s.EndFront; p[Sling.N - 1] = s.EndBack;
 
         // Rebuilding every mesh is wasted while the player is only looking around:
         // nothing about the sling has changed. Draws and Skips above count the two paths.
@@ -149,19 +149,19 @@ internal sealed class SlingView {
         Vector3 fNow = s.OutFrontWorld, bNow = s.OutBackWorld;
         int padLod = style == SlingStyle.LeatherPadded ? PadLod() : 0;
         // Packs the discrete draw inputs into one int: markers in bit 0, attach mode times 2,
-        // front hook 8, back hook 16, pad load times 32, style times 256. This stays collision
-        // free only while attach is at most 3 and pad load at most 7.
+        // front hook 8, back hook 16, pad level of detail times 32, style times 256. This stays
+        // collision free only while attach is at most 3 and pad level of detail at most 7.
         int key = (int)style * 256 + padLod * 32 + (markers ? 1 : 0) + (int)s.Config.Attach * 2
                   + (s.HookF.On ? 8 : 0) + (s.HookB.On ? 16 : 0);
         // Exact float equality is intended here: any movement at all must rebuild, and a pose that
         // has not changed at all is bit-identical.
         bool same = key == drawnKey && s.Config.Width == drawnWidth
                     && Same(fwdNow, drawnFwd) && Same(fNow, drawnOutF) && Same(bNow, drawnOutB);
-        for (int i = 0; same && i < 16; i++) same = Same(p[i], drawnP[i]);
+        for (int i = 0; same && i < Sling.N; i++) same = Same(p[i], drawnP[i]);
         if (same) { Skips++; return; }
         // The comparison state is recorded before building, so a rebuild that returns early still
         // counts as drawn until the inputs change.
-        Array.Copy(p, drawnP, 16);
+        Array.Copy(p, drawnP, Sling.N);
         drawnFwd = fwdNow; drawnOutF = fNow; drawnOutB = bNow; drawnWidth = s.Config.Width;
         drawnKey = key;
         // Pad() reads this field, so it has to be set before the pad is built below.
@@ -173,16 +173,16 @@ internal sealed class SlingView {
         float twist0 = lastTwist;
 
         int n = 0;
-        for (int i = 0; i < 15; i++) {
+        for (int i = 0; i < Sling.N - 1; i++) {
             // Index clamping repeats the end point as its own neighbour at both ends, so the
-            // spline still passes through p[0] and p[15].
-            var p0 = p[Mathf.Max(0, i - 1)]; var p1 = p[i]; var p2 = p[i + 1]; var p3 = p[Mathf.Min(15, i + 2)];
+            // spline still passes through p[0] and p[Sling.N - 1].
+            var p0 = p[Mathf.Max(0, i - 1)]; var p1 = p[i]; var p2 = p[i + 1]; var p3 = p[Mathf.Min(Sling.N - 1, i + 2)];
             for (int k = 0; k < Sub; k++)
                 pts[n++] = CatmullRom(p0, p1, p2, p3, (float)k / Sub);
         }
         // The loop only emits the start of each span, so the last sample is set here to close the
         // curve: n is 30 at this point.
-        pts[n] = p[15];
+        pts[n] = p[Sling.N - 1];
 
         float width = s.Config.Width;
         // The clamp bounds the smoothing below: a hitch after a long frame cannot jump all the way
@@ -198,10 +198,10 @@ internal sealed class SlingView {
 
         // Each loop follows its own strap, and its own socket when both are worn.
         Vector3 acrossF = LoopAcross(outF, p[1] - p[0], Across(outF, fwd), ref loopF, dt);
-        Vector3 acrossB = LoopAcross(outB, p[14] - p[15], Across(outB, fwd), ref loopB, dt);
+        Vector3 acrossB = LoopAcross(outB, p[Sling.N - 2] - p[Sling.N - 1], Across(outB, fwd), ref loopB, dt);
         bool two = s.Config.Attach == SlingAttach.Both;
         hangF = two && s.Config.ShowFront ? LoopHang(outF, acrossF, p[2] - LoopTop(s.SocketFrontWorld, outF), ref swingF, dt) : outF;
-        hangB = two && s.Config.ShowBack  ? LoopHang(outB, acrossB, p[13] - LoopTop(s.SocketBackWorld,  outB), ref swingB, dt) : outB;
+        hangB = two && s.Config.ShowBack  ? LoopHang(outB, acrossB, p[Sling.N - 3] - LoopTop(s.SocketBackWorld,  outB), ref swingB, dt) : outB;
         if (two && s.Config.ShowFront) pts[0] = LoopTop(s.SocketFrontWorld, outF) + hangF * LoopLength;
         if (two && s.Config.ShowBack)  pts[n] = LoopTop(s.SocketBackWorld,  outB) + hangB * LoopLength;
         if (two) {
@@ -210,12 +210,12 @@ internal sealed class SlingView {
             // The spline ends are moved onto the hanging loops and the first and last two samples
             // are rebuilt from the new ends. Otherwise the strap would bend sharply into the old
             // positions.
-            p[0] = pts[0]; p[15] = pts[n];
+            p[0] = pts[0]; p[Sling.N - 1] = pts[n];
             for (int i = 0; i < 2; i++) {
                 pts[i] = CatmullRom(p[0], p[0], p[1], p[2], (float)i / Sub);
-                pts[n - 2 + i] = CatmullRom(p[13], p[14], p[15], p[15], (float)i / Sub);
+                pts[n - 2 + i] = CatmullRom(p[Sling.N - 3], p[Sling.N - 2], p[Sling.N - 1], p[Sling.N - 1], (float)i / Sub);
             }
-            pts[n] = p[15];
+            pts[n] = p[Sling.N - 1];
             }
         }
 
@@ -235,10 +235,10 @@ internal sealed class SlingView {
         bool fHook = s.HookF.On && s.HookF.Ok, bHook = s.HookB.On && s.HookB.Ok;
         bool stitchF = s.Config.ShowFront || fHook || (bHook && s.Config.Attach == SlingAttach.BackOnly);
         bool stitchB = s.Config.ShowBack || bHook || (fHook && s.Config.Attach == SlingAttach.FrontOnly);
-        float fold = 0.00395f;
+        float foldRadius = 0.00395f;
         // The folded end covers at most 4.5 cm, or one fifth of the strap when it is shorter. For
         // example, a 0.15 m strap gives 0.03 m.
-        float dist = Mathf.Min(0.045f, along[pts.Length - 1] * 0.20f);
+        float foldLength = Mathf.Min(0.045f, along[pts.Length - 1] * 0.20f);
 
         if (mainPts.Length != pts.Length) {
             mainPts = new Vector3[pts.Length];
@@ -249,23 +249,24 @@ internal sealed class SlingView {
             normals[i] = Vector3.Cross(Tangent(pts, i), sides[i]).normalized;
             float lift = 0f;
             // Each half of the strap lifts only if its own end is stitched. The lift eases from
-            // fold at the tip to 0.00175 at dist, and 0.00175 is the strip's half thickness.
+            // foldRadius at the tip to 0.00175 at foldLength, and 0.00175 is the strip's half
+            // thickness.
             if (along[i] < along[pts.Length - 1] * 0.5f ? stitchF : stitchB) {
                 float dd = Mathf.Min(along[i], along[pts.Length - 1] - along[i]);
-                if (dd < dist) lift = Mathf.Lerp(fold, 0.00175f, dd / dist);
+                if (dd < foldLength) lift = Mathf.Lerp(foldRadius, 0.00175f, dd / foldLength);
             }
             mainPts[i] = pts[i] + normals[i] * lift;
         }
         Strip(mainPts, sides, 0, pts.Length, width);
 
-        if (stitchF) Wrap(pts, normals, 0, 1, dist, fold, width);
-        if (stitchB) Wrap(pts, normals, pts.Length - 1, -1, dist, fold, width);
+        if (stitchF) Wrap(pts, normals, 0, 1, foldLength, foldRadius, width);
+        if (stitchB) Wrap(pts, normals, pts.Length - 1, -1, foldLength, foldRadius, width);
 
-        bool padded = style == SlingStyle.BlackTightener;
-        // Sample indices where the doubled layer starts and ends. For the 31 samples, a padded
+        bool tightener = style == SlingStyle.BlackTightener;
+        // Sample indices where the doubled layer starts and ends. For the 31 samples, the tightener
         // style uses 6 to 13 and the others use 7 to 11.
-        int d0 = Mathf.RoundToInt(pts.Length * (padded ? 0.18f : 0.24f));
-        int d1 = Mathf.RoundToInt(pts.Length * (padded ? 0.42f : 0.36f));
+        int d0 = Mathf.RoundToInt(pts.Length * (tightener ? 0.18f : 0.24f));
+        int d1 = Mathf.RoundToInt(pts.Length * (tightener ? 0.42f : 0.36f));
         // The doubled layer and glides are skipped on very short straps, so that d0 and d1 do not
         // crowd the folded ends.
         bool plain = style != SlingStyle.LeatherPadded && along[pts.Length - 1] > 0.35f;
@@ -274,7 +275,7 @@ internal sealed class SlingView {
             for (int i = 0; i < pts.Length; i++) dbl[i] = mainPts[i] + normals[i] * 0.0056f;
             Strip(dbl, sides, d0, d1 - d0 + 1, width);
             Keeper(dbl, normals, d1 - 1, width);
-            if (padded) Keeper(dbl, normals, (d0 + d1) / 2, width);
+            if (tightener) Keeper(dbl, normals, (d0 + d1) / 2, width);
         }
 
         if (style == SlingStyle.LeatherPadded) {
@@ -284,7 +285,7 @@ internal sealed class SlingView {
         }
 
         mv.Clear(); mn.Clear(); mt.Clear();
-        tt.Clear();
+        threadTris.Clear();
 
         Vector3 gunFwd = s.T.TransformDirection(s.Fwd);
         if (stitchF) {
@@ -293,24 +294,24 @@ internal sealed class SlingView {
             else if (!bHook)
                 Swivel(s.Config.Attach == SlingAttach.BackOnly ? s.SocketBackWorld : s.SocketFrontWorld,
                        outF, hangF, acrossF, gunFwd, width);
-            Stitches(pts, normals, 0, 1, dist, fold, width);
+            Stitches(pts, normals, 0, 1, foldLength, foldRadius, width);
         }
         if (stitchB) {
             if (bHook)
                 Hook(s.Back, s.HookB.Eye, outB, acrossB, -gunFwd, width);
             else if (!fHook && (s.Config.Attach == SlingAttach.Both || !stitchF))
-                Swivel((s.Config.Attach == SlingAttach.FrontOnly ? s.SocketFrontWorld : s.SocketBackWorld),
+                Swivel(s.Config.Attach == SlingAttach.FrontOnly ? s.SocketFrontWorld : s.SocketBackWorld,
                        outB, hangB, acrossB, -gunFwd, width);
-            Stitches(pts, normals, pts.Length - 1, -1, dist, fold, width);
+            Stitches(pts, normals, pts.Length - 1, -1, foldLength, foldRadius, width);
         }
         if (plain) {
             TriGlide(pts, d0, width);
-            if (padded) TriGlide(pts, d1, width);
+            if (tightener) TriGlide(pts, d1, width);
         }
 
-        // tt carries the thread triangles as a second submesh, which gets the second strap
+        // threadTris carries the thread triangles as a second submesh, which gets the second strap
         // material set in SetStyle.
-        strapBuf.Upload(strap, verts, norms, uvs, tris, tt);
+        strapBuf.Upload(strap, verts, norms, uvs, tris, threadTris);
         metalBuf.Upload(metal, mv, mn, null, mt, null);
 
         Markers(markers);
@@ -427,7 +428,7 @@ internal sealed class SlingView {
     const float Wire = 0.0019f;
     const float PadLength = 0.42f, PadHalfThick = 0.0045f, StitchInset = 0.0055f;
     int padLod;
-    internal static bool? TFar;
+    internal static bool? ForceFarPad;
     internal Vector3 PadMid, PadFace;
 
     void Frames(Vector3[] c, Vector3 front, Vector3 back, float dt) {
@@ -471,9 +472,9 @@ internal sealed class SlingView {
 
         // 3. Where the strap is held down, the plane follows the surface under it,
         //    eased in and out so there is no pop when it lands or lifts.
-        for (int i = 0; i < 16; i++) {
+        for (int i = 0; i < Sling.N; i++) {
             // The end points are never flattened, because they follow their attachments.
-            float target = (i > 0 && i < 15 && s.Touching(i)) ? 1f : 0f;
+            float target = (i > 0 && i < Sling.N - 1 && s.Touching(i)) ? 1f : 0f;
             flat[i] = Mathf.MoveTowards(flat[i], target, dt * 5f);
             if (flat[i] != target) Dirty();
         }
@@ -481,8 +482,8 @@ internal sealed class SlingView {
             // Converts a sample index back to simulation points. With Sub = 2, sample 5 lies
             // halfway between points 2 and 3.
             float tt = i / (float)Sub;
-            int a = Mathf.Clamp(Mathf.FloorToInt(tt), 0, 15);
-            int b = Mathf.Min(a + 1, 15);
+            int a = Mathf.Clamp(Mathf.FloorToInt(tt), 0, Sling.N - 1);
+            int b = Mathf.Min(a + 1, Sling.N - 1);
             float f = Mathf.Lerp(flat[a], flat[b], tt - a);
             if (f <= 0.01f) continue;
             Vector3 want = Vector3.Lerp(s.ContactNormal[a], s.ContactNormal[b], tt - a);
@@ -498,25 +499,25 @@ internal sealed class SlingView {
     }
 
     // The place where each end curls back onto the body of the strap.
-    void Wrap(Vector3[] c, Vector3[] normals, int end, int dir, float fold, float bar, float width) {
+    void Wrap(Vector3[] c, Vector3[] normals, int end, int dir, float foldLength, float foldRadius, float width) {
         int n = c.Length;
-        Vector3 gunSide = (c[end + dir] - c[end]).normalized, then = normals[end], planeSide = sides[end];
+        Vector3 gunSide = (c[end + dir] - c[end]).normalized, nrm = normals[end], planeSide = sides[end];
         var loop = new List<Vector3>();
         var across = new List<Vector3>();
         for (int k = 0; k <= 7; k++) {
             float a = Mathf.PI * k / 7f;
-            // A half circle of radius bar from the tip around to the underside, which makes the
-            // fold.
-            loop.Add(c[end] + (then * Mathf.Cos(a) - gunSide * Mathf.Sin(a)) * bar);
+            // A half circle of radius foldRadius from the tip around to the underside, which makes
+            // the fold.
+            loop.Add(c[end] + (nrm * Mathf.Cos(a) - gunSide * Mathf.Sin(a)) * foldRadius);
             across.Add(planeSide);
         }
         for (int i = end + dir; i >= 0 && i < n; i += dir) {
             float d = Mathf.Abs(along[i] - along[end]);
-            if (d > fold) break;
-            float lift = Mathf.Lerp(bar, 0.00175f, d / fold);
-            // After the half circle, the folded end runs back under the strap, pulled from bar
-            // toward the strip thickness. It starts one sample in: the tip's own point is where the
-            // half circle ended.
+            if (d > foldLength) break;
+            float lift = Mathf.Lerp(foldRadius, 0.00175f, d / foldLength);
+            // After the half circle, the folded end runs back under the strap, pulled from
+            // foldRadius toward the strip thickness. It starts one sample in: the tip's own point is
+            // where the half circle ended.
             loop.Add(c[i] - normals[i] * lift);
             across.Add(sides[i]);
         }
@@ -525,16 +526,16 @@ internal sealed class SlingView {
 
     // Thread across the width at both ends of the fold, along its edges and crossing
     // between them.
-    void Stitches(Vector3[] c, Vector3[] normals, int end, int dir, float fold, float bar, float width) {
+    void Stitches(Vector3[] c, Vector3[] normals, int end, int dir, float foldLength, float foldRadius, float width) {
         int n = c.Length;
         int i0 = end, i1 = end; float d;
         for (int i = end; i >= 0 && i < n; i += dir) {
             d = Mathf.Abs(along[i] - along[end]);
             // i0 is the last sample within 30% of the fold and i1 the first beyond 90%, so the
             // stitch box covers the middle of the fold.
-            if (d <= fold * 0.3f) i0 = i;
+            if (d <= foldLength * 0.3f) i0 = i;
             i1 = i;
-            if (d >= fold * 0.9f) break;
+            if (d >= foldLength * 0.9f) break;
         }
         if (i0 == i1) return;
         float u = width * 0.38f;
@@ -567,8 +568,8 @@ internal sealed class SlingView {
             int i = verts.Count;
             Add(a - side, nrm, 0f, 0f); Add(a + side, nrm, 0f, 1f);
             Add(b + side, nrm, 1f, 1f); Add(b - side, nrm, 1f, 0f);
-            Tri(verts, norms, tt, i, i + 1, i + 2);
-            Tri(verts, norms, tt, i, i + 2, i + 3);
+            Tri(verts, norms, threadTris, i, i + 1, i + 2);
+            Tri(verts, norms, threadTris, i, i + 2, i + 3);
         }
     }
 
@@ -878,17 +879,17 @@ internal sealed class SlingView {
     }
 
     int PadLod() {
-        // TFar, when set, forces the load choice instead of using distance.
-        if (TFar != null) return (bool)TFar ? 1 : 0;
+        // ForceFarPad, when set, forces the level of detail instead of using distance.
+        if (ForceFarPad != null) return ForceFarPad.Value ? 1 : 0;
         if (!SlingManager.HasHead) return 0;
-        // Beyond 3 m from the head the far load is used.
+        // Beyond 3 m from the head the far level of detail is used.
         var v = s.Front - SlingManager.HeadPos;
         // Compares squared distance with 9, which is 3 m squared, so no square root is needed.
         return v.x * v.x + v.y * v.y + v.z * v.z > 9f ? 1 : 0;
     }
 
     // The pad: a flattened tube around the middle of the strap, tapering to both ends,
-    // with stitch lines along both edges of both faces on the near load.
+    // with stitch lines along both edges of both faces on the near level of detail.
     void Pad(Vector3[] c, Vector3[] normals, float width) {
         pv.Clear(); pn.Clear(); puv.Clear(); pt.Clear(); ps.Clear();
         int n = c.Length;
@@ -900,30 +901,30 @@ internal sealed class SlingView {
         if (len < 0.05f) { pad.Clear(); return; }
         float start = (total - len) * 0.5f;
         bool far = padLod > 0;
-        int PadRing = far ? 8 : 16;
+        int ringVerts = far ? 8 : 16;
         // There are at least 8 or 12 rings, plus one ring per 3 cm far or 9 mm near. For example,
         // 0.42 m near gives 47 rings.
         int rings = Math.Max(far ? 8 : 12, (int)(len / (far ? 0.03f : 0.009f)) + 1);
         float halfW = width * 1.05f;
         float offset = width * 0.3f;
-        if (pC.Length != rings) {
-            pC = new Num.Vector3[rings];
-            pS = new Num.Vector3[rings];
-            pU = new Num.Vector3[rings];
-            pW = new float[rings];
-            pH = new float[rings];
+        if (padCenters.Length != rings) {
+            padCenters = new Num.Vector3[rings];
+            padSides = new Num.Vector3[rings];
+            padUps = new Num.Vector3[rings];
+            padWidths = new float[rings];
+            padHeights = new float[rings];
         }
-        var C = pC; var S = pS; var U = pU;
+        var C = padCenters; var S = padSides; var U = padUps;
         void Cap(int ring, int dir) {
             int ctr = pv.Count;
             var capN = Num.Vector3.Normalize(Num.Vector3.Cross(S[ring], U[ring])) * dir;
             Put(pv, C[ring]);
             Put(pn, capN);
             puv.Add(default);
-            for (int k = 0; k < PadRing; k++)
-                Tri(pv, pn, pt, ctr, ring * PadRing + k, ring * PadRing + (k + 1) % PadRing);
+            for (int k = 0; k < ringVerts; k++)
+                Tri(pv, pn, pt, ctr, ring * ringVerts + k, ring * ringVerts + (k + 1) % ringVerts);
         }
-        float[] W = pW, H = pH;
+        float[] W = padWidths, H = padHeights;
         int seg = 0;
         for (int r = 0; r < rings; r++) {
             float f = (float)r / (rings - 1);
@@ -950,8 +951,8 @@ internal sealed class SlingView {
         for (int r = 0; r < rings; r++) {
             float w = W[r], h = H[r];
             float u = (start + (float)r / (rings - 1) * len) / 0.06f;
-            for (int k = 0; k < PadRing; k++) {
-                float a = MathF.PI * 2f * k / PadRing;
+            for (int k = 0; k < ringVerts; k++) {
+                float a = MathF.PI * 2f * k / ringVerts;
                 float cs = MathF.Cos(a), sn = MathF.Sin(a);
                 var pos = C[r] + S[r] * (w * cs) + U[r] * (h * sn);
                 // The normal of an ellipse with radii w and h is the gradient, so it is scaled by
@@ -963,10 +964,10 @@ internal sealed class SlingView {
             }
         }
         for (int r = 0; r < rings - 1; r++) {
-            for (int k = 0; k < PadRing; k++) {
-                int k1 = (k + 1) % PadRing;
-                int a = r * PadRing + k, b = r * PadRing + k1;
-                int c2 = (r + 1) * PadRing + k1, d = (r + 1) * PadRing + k;
+            for (int k = 0; k < ringVerts; k++) {
+                int k1 = (k + 1) % ringVerts;
+                int a = r * ringVerts + k, b = r * ringVerts + k1;
+                int c2 = (r + 1) * ringVerts + k1, d = (r + 1) * ringVerts + k;
                 Tri(pv, pn, pt, a, b, c2);
                 Tri(pv, pn, pt, a, c2, d);
             }
