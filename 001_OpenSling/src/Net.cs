@@ -85,8 +85,8 @@ internal static class Net
         // a second.
         s.NextSend = Time.time + 0.1f;
         bool moved = false;
-        var local = new Vector3[16];
-        for (int i = 0; i < 16; i++)
+        var local = new Vector3[Sling.N];
+        for (int i = 0; i < Sling.N; i++)
         {
             // Points go out relative to the gun, so receivers place them on their own copy of it
             // wherever it is.
@@ -97,7 +97,7 @@ internal static class Net
         }
         if (!moved) return;
         // The baseline changes only when sent, so a slow drift still goes out once it totals 2 mm.
-        Array.Copy(local, s.SentLocal, 16);
+        Array.Copy(local, s.SentLocal, Sling.N);
         try { Link.SendRope(s.EntityId, local); }
         catch (Exception e) { Main.LogOnce("send-rope", e); }
     }
@@ -148,15 +148,15 @@ internal static class Net
     {
         var s = SlingManager.FindByEntity(id);
         if (s == null || s.IsOwner) return;
-        // A short array is dropped whole; extra points past 16 are ignored.
-        if (local.Length < 16) return;
-        for (int i = 0; i < 16; i++)
+        // A short array is dropped whole; extra points past Sling.N are ignored.
+        if (local.Length < Sling.N) return;
+        for (int i = 0; i < Sling.N; i++)
         {
             var v = local[i];
             if (!float.IsFinite(v.x) || !float.IsFinite(v.y) || !float.IsFinite(v.z)
                 || v.sqrMagnitude > 25f) return;
         }
-        Array.Copy(local, s.RemoteLocal, 16);
+        Array.Copy(local, s.RemoteLocal, Sling.N);
         s.RemoteTime = Time.time;
     }
 }

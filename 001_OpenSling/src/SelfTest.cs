@@ -277,11 +277,11 @@ internal static class SelfTest
         // gun after a frame has passed.
         yield return null; // resolve the teleport, then lay the strap over the bar
         var hangAxis = barPos + Vector3.up * 0.055f;
-        var straight = new Vector3[16];
-        // 16 points, the first half from the front swivel up to the bar top and the second half
+        var straight = new Vector3[Sling.N];
+        // Sling.N points, the first half from the front swivel up to the bar top and the second half
         // down to the back swivel, so index 8 is at or next to the apex. The per-frame notes read
         // P[8] for that reason.
-        for (var i = 0; i < 16; i++) { var t = i / 15f; straight[i] = t < 0.5f ? Vector3.Lerp(sling.Front, hangAxis, t * 2) : Vector3.Lerp(hangAxis, sling.Back, (t - 0.5f) * 2); }
+        for (var i = 0; i < Sling.N; i++) { var t = i / (Sling.N - 1f); straight[i] = t < 0.5f ? Vector3.Lerp(sling.Front, hangAxis, t * 2) : Vector3.Lerp(hangAxis, sling.Back, (t - 0.5f) * 2); }
         sling.SetPoints(straight); // pretend the player already swung it up
 
         var start = body.position.y;
@@ -297,7 +297,7 @@ internal static class SelfTest
             // The highest rope point is searched for rather than assumed to be index 8, because
             // the strap can slide over the bar while it hangs.
             var highest = 0;
-            for (var j = 1; j < 16; j++) if (sling.P[j].y > sling.P[highest].y) highest = j;
+            for (var j = 1; j < Sling.N; j++) if (sling.P[j].y > sling.P[highest].y) highest = j;
             Note($"  hang t={i * 0.5f + 0.5f:0.0}s gun y {body.position.y - floorY:0.00} rope top {sling.P[highest].y - floorY:0.00} (bar top {barPos.y + 0.04f - floorY:0.00}) stretch {sling.Stretch * 100:0.0}% pull {sling.LastForce:0} N kin {body.isKinematic}");
         }
         var gy = body.position.y;
@@ -590,7 +590,7 @@ internal static class SelfTest
         EditMode.Refresh(barcodeUsed);
 
         var forceTimes = new List<float>();
-        var fh = Player.RightHand;
+        var pullHand = Player.RightHand;
         // The ForcePullGrip is looked up from the gun's rigidbody down, so it can be found
         // anywhere under that body.
         var force = rifle.GetComponentInParent<Rigidbody>()?.GetComponentInChildren<ForcePullGrip>(true);
@@ -600,7 +600,7 @@ internal static class SelfTest
         {
             var withSling = pullModes[k];
             EditMode.ApplyTo(barcodeUsed, c => c.Mode = withSling ? SlingMode.Always : SlingMode.Never);
-            try { fh?.DetachObject(); } catch { }
+            try { pullHand?.DetachObject(); } catch { }
             body.isKinematic = false;
             body.velocity = Vector3.zero; body.angularVelocity = Vector3.zero;
             var pull = Player.Head.position + fwd * 2.2f;
@@ -611,7 +611,7 @@ internal static class SelfTest
             yield return new WaitForSeconds(2.5f); // the gun lands and settles
             // Without a grip or a hand the loop stops early; forceTimes then has fewer than two
             // entries and the failure branch below reports it.
-            if (force == null || fh == null) break;
+            if (force == null || pullHand == null) break;
 
             _move = Vector2.zero; _jump = false;
             _grip = true; _gripFrame = Time.frameCount;
@@ -620,7 +620,7 @@ internal static class SelfTest
             // 9 s stands for "never arrived". It is larger than the 3 s wait, so the timing check
             // fails for that run.
             var took = 9f;
-            try { force.Pull(fh); }
+            try { force.Pull(pullHand); }
             catch (System.Exception ex) { Note("force pull failed: " + ex.Message); }
             var pulled = SlingManager.Find(rifle);
             while (Time.time - pullStart < 3f)
@@ -629,7 +629,7 @@ internal static class SelfTest
                 var arrived = false;
                 // The gun counts as arrived when the hand has grabbed it or when it is within 25
                 // cm of the hand.
-                try { arrived = fh.HasAttachedObject() || (body.position - fh.transform.position).magnitude < 0.25f; } catch { }
+                try { arrived = pullHand.HasAttachedObject() || (body.position - pullHand.transform.position).magnitude < 0.25f; } catch { }
                 if (arrived)
                 {
                     took = Time.time - pullStart;
@@ -639,7 +639,7 @@ internal static class SelfTest
             }
             forceTimes.Add(took);
             _driving = false; _grip = false;
-            try { fh.DetachObject(); } catch { }
+            try { pullHand.DetachObject(); } catch { }
             yield return new WaitForSeconds(0.5f);
         }
 
@@ -652,10 +652,10 @@ internal static class SelfTest
         }
         else
         {
-            Check("force grab: could force pull (ForcePullGrip, hand)", false, $"grip {force != null}, hand {fh != null}");
+            Check("force grab: could force pull (ForcePullGrip, hand)", false, $"grip {force != null}, hand {pullHand != null}");
         }
         EditMode.ApplyTo(barcodeUsed, c => c.Mode = SlingMode.Always);
-        fh = null; force = null;
+        pullHand = null; force = null;
 
         // ------------------------------------------------- 2d. drops: spread out, each with its own spin
         _driving = false; _grip = false;

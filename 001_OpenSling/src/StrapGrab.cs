@@ -122,7 +122,7 @@ internal static class StrapGrab
             // Not the fixed end. Holding it pulled the whole frame in with
             // it. The end you hold determines which side lifts, so the same
             // strap is gripped to lift the other half of the pouch.
-            for (int i = 1; i < 15; i++)
+            for (int i = 1; i < Sling.N - 1; i++)
             {
                     float d = Vector3.Distance(s.P[i], at);
                     if (d < bestDist)

@@ -139,16 +139,16 @@ namespace OpenSling
         {
             var body = Body.Of(Rig);
             if (body == null) return false;
-            Vector3 hook = s.Front, holster = s.Back;
+            Vector3 front = s.Front, back = s.Back;
             // Decides which end is the upper one; the path is always built top down and reversed
             // at the end if needed.
-            bool upright = Vector3.Dot(hook - holster, body.Up) >= 0f;       // front end above the back end
-            // e: upper end the path starts from, h: lower end it finishes at
-            Vector3 e = upright ? hook : holster;
-            Vector3 h = upright ? holster : hook;
+            bool upright = Vector3.Dot(front - back, body.Up) >= 0f;       // front end above the back end
+            // upper: the end the path starts from, lower: the end it finishes at
+            Vector3 upper = upright ? front : back;
+            Vector3 lower = upright ? back : front;
             // The shoulder used is on the same side of the chest as the upper end; exactly on the
             // centre line picks the right.
-            float side = Vector3.Dot(e - body.ChestPos, body.Right) >= 0f ? 1f : -1f;
+            float side = Vector3.Dot(upper - body.ChestPos, body.Right) >= 0f ? 1f : -1f;
 
             var right = body.Right * side;
             var up = body.Up;
@@ -162,9 +162,9 @@ namespace OpenSling
             // multiples of it so the rope descends as it wraps.
             Vector3 spine = up * (Vector3.Dot(body.ChestPos - body.HipsPos, up) * 0.35f);
             // Point behind the shoulder, so the rope rises from a back slot before crossing over.
-            var drape = shoulderLift - fwd * (body.DepthB * 0.7f) + up * 0;
+            var drape = shoulderLift - fwd * (body.DepthB * 0.7f);
             Way.Clear();
-            Way.Add(e);
+            Way.Add(upper);
             Way.Add(drape);
             Way.Add(shoulderLift);                          // over the shoulder
             Way.Add(shoulderLift + fwd * (body.DepthF * 0.85f) - up * 0.07f);
@@ -176,9 +176,9 @@ namespace OpenSling
                 - fwd * (body.DepthB + body.Pad) - spine * 2.6f);
             // When the two ends are under 5 cm apart an extra point keeps the last turn from
             // folding back onto itself.
-            if (Vector3.Distance(h, e) < 0.05f)
-                Way.Add(Vector3.Lerp(Way[Way.Count - 1], e, 0.5f) - fwd * 0.020f);
-            Way.Add(h);
+            if (Vector3.Distance(lower, upper) < 0.05f)
+                Way.Add(Vector3.Lerp(Way[Way.Count - 1], upper, 0.5f) - fwd * 0.020f);
+            Way.Add(lower);
 
             // Smooth the waypoints with a Catmull-Rom spline, then resample it to evenly spaced
             // rope nodes, so node i always sits at fraction i/(N-1) of the path and none bunch
@@ -208,8 +208,8 @@ namespace OpenSling
             Dense.Add(Way[Way.Count - 1]);
             float dlen = 0;
             for (int i = 1; i < Dense.Count; i++) dlen += Vector3.Distance(Dense[i - 1], Dense[i]);
-            // Callers must pass an array of at least 16 elements; only the first 16 are written.
-            int N = 16;                       // rope nodes
+            // Callers must pass an array of at least N elements; only the first N are written.
+            const int N = Sling.N;            // rope nodes
             int di = 1;
             float accum = 0;                  // arc length of Dense up to point Dense[di-1]
             var resampled = new Vector3[N];

@@ -94,16 +94,16 @@ internal sealed class SlingConfigData : INetSerializable
 internal sealed class SlingRopeData : INetSerializable
 {
     public ushort Entity;
-    public Vector3[] Points = new Vector3[16];
+    public Vector3[] Points = new Vector3[SlingNet.RopePoints];
 
-    public int? GetSize() => 194;  // 2 + 16 * 12
+    public int? GetSize() => 2 + SlingNet.RopePoints * 12;  // 194
 
     public void Serialize(INetSerializer s)
     {
         s.SerializeValue(ref Entity);
-        // A missing or wrong-sized array is replaced so both sides always carry exactly 16 points.
-        if (Points == null || Points.Length != 16) Points = new Vector3[16];
-        for (int i = 0; i < 16; i++) s.SerializeValue(ref Points[i]);
+        // A missing or wrong-sized array is replaced so both sides always carry exactly RopePoints.
+        if (Points == null || Points.Length != SlingNet.RopePoints) Points = new Vector3[SlingNet.RopePoints];
+        for (int i = 0; i < SlingNet.RopePoints; i++) s.SerializeValue(ref Points[i]);
     }
 }
 
