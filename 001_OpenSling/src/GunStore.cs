@@ -17,10 +17,8 @@ internal static class GunStore
     private static bool _dirty;
     private static float _saveAt;
 
-    private static string PathName
+    internal static string FilePath
         => System.IO.Path.Combine(MelonEnvironment.UserDataDirectory, "OpenSling_Guns.json");
-
-    internal static string FilePath => PathName;
 
     internal static GunConfig Get(string barcode)
         => !string.IsNullOrEmpty(barcode) && Guns.TryGetValue(barcode, out var c) ? c : new GunConfig();
@@ -56,8 +54,8 @@ internal static class GunStore
         try
         {
             // No file means every gun uses defaults; this is not an error.
-            if (!System.IO.File.Exists(PathName)) return;
-            var dict = JsonSerializer.Deserialize<Dictionary<string, GunConfig>>(System.IO.File.ReadAllText(PathName));
+            if (!System.IO.File.Exists(FilePath)) return;
+            var dict = JsonSerializer.Deserialize<Dictionary<string, GunConfig>>(System.IO.File.ReadAllText(FilePath));
             if (dict == null) return;
             foreach (var kv in dict)
             {
@@ -71,7 +69,7 @@ internal static class GunStore
         }
         catch (Exception e)
         {
-            Main.Log.Warning($"Couldn't read {PathName}: {e.Message}");
+            Main.Log.Warning($"Couldn't read {FilePath}: {e.Message}");
         }
     }
 
@@ -87,7 +85,7 @@ internal static class GunStore
         _dirty = false;
         try
         {
-            System.IO.File.WriteAllText(PathName, JsonSerializer.Serialize(Guns,
+            System.IO.File.WriteAllText(FilePath, JsonSerializer.Serialize(Guns,
                 new JsonSerializerOptions { WriteIndented = true }));
         }
         catch (Exception e)

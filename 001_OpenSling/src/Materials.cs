@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
+using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using MelonLoader;
 using UnityEngine;
 using Object = UnityEngine.Object;
@@ -160,7 +161,7 @@ internal static class Materials
                     name = "OpenSling_" + file,
                 };
                 // On a failed decode the texture object is just dropped without Keep.
-                if (!ImageConversion.LoadImage(t, new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<byte>(data), false))
+                if (!ImageConversion.LoadImage(t, new Il2CppStructArray<byte>(data), false))
                 {
                     t = null;
                 }
@@ -176,7 +177,7 @@ internal static class Materials
                     // angles along the strap.
                     t.anisoLevel = 4;
                     t.filterMode = FilterMode.Trilinear;
-                    Materials.Keep(t);
+                    Keep(t);
                 }
             }
         }
@@ -209,7 +210,7 @@ internal static class Materials
                 {
                     name = "OpenSling_Suede",
                 };
-                var pix = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Color>(128 * 128);
+                var pix = new Il2CppStructArray<Color>(128 * 128);
                 // A fixed seed gives the same grain every rebuild.
                 var rnd = new System.Random(7);
                 var dark = new Color(0.19f, 0.125f, 0.09f);
@@ -218,8 +219,8 @@ internal static class Materials
                     for (int x = 0; x < 128; x++)
                     {
                         // Tileable noise: sampling a torus.
-                        float u = (float)x / 128f * Mathf.PI * 2f;
-                        float v = (float)y / 128f * Mathf.PI * 2f;
+                        float u = x / 128f * Mathf.PI * 2f;
+                        float v = y / 128f * Mathf.PI * 2f;
                         // Cos/sin of u and v trace a closed loop in noise space, so the edges at 0
                         // and 128 meet and the tile repeats without a seam.
                         float a = Mathf.PerlinNoise(3f + Mathf.Cos(u) * 1.2f + Mathf.Sin(v) * 0.4f,
