@@ -87,7 +87,7 @@ internal static class Materials
         Threads.Clear();
     }
 
-    /// <summary>The wool's thread follows the strap colour: black on black and
+    /// <summary>The thread follows the strap colour: black on black and
     /// tan on the brown strap, green on the green, and so on.</summary>
     private static readonly Dictionary<int, Material> Threads = new();
 
@@ -168,10 +168,9 @@ internal static class Materials
                 else
                 {
                     t.wrapModeU = TextureWrapMode.Mirror;
-                    // Clamp vertically. Loading an image always fills whatever
-                    // size we gave it with a stretch, so without a size to give,
-                    // this keeps the black sling's bounded top from bleeding
-                    // into the black pouch and the crystals.
+                    // Clamp vertically: V runs across the strap's width, so the
+                    // image's top and bottom rows must not bleed into each other
+                    // along the strap's edges.
                     t.wrapModeV = TextureWrapMode.Clamp;
                     // Anisotropic trilinear filtering keeps the grain from shimmering at grazing
                     // angles along the strap.
@@ -194,8 +193,8 @@ internal static class Materials
     private static Texture2D? _suedeTex;
     private static Material? _suede;
 
-    /// <summary>Shown in place of the leather so the pouch reads as soft goods
-    /// rather than a slab of wood grain.</summary>
+    /// <summary>Shown on the shoulder pad in place of the leather so the pad reads as
+    /// soft goods rather than a slab of wood grain.</summary>
     internal static Material Suede
     {
         get
@@ -245,7 +244,7 @@ internal static class Materials
         }
     }
 
-    /// <summary>The wool's thread follows the strap colour: black on black and
+    /// <summary>The thread follows the strap colour: black on black and
     /// tan on the brown strap, green on the green, and so on.</summary>
     internal static Material ThreadFor(SlingStyle st)
     {
@@ -266,8 +265,8 @@ internal static class Materials
 
     private static Material? _thread;
 
-    /// <summary>The wool wrapped around the frame. A warm tan, because black
-    /// string on a black pouch left the frame invisible at any distance.</summary>
+    /// <summary>The shoulder pad's stitching. A warm tan, because dark thread on the
+    /// dark suede did not show at any distance.</summary>
     internal static Material Thread
     {
         get

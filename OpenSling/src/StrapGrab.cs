@@ -5,9 +5,8 @@ using UnityEngine;
 namespace OpenSling;
 
 /// <summary>
-/// Lets a hand take hold of the strap lying in the scene. The strap is
-/// ordinary Marrow rope. nothing in the game knows what it means, so pulling
-/// on it just stretches rope and springs it back into a wrecked sling.
+/// Lets a hand take hold of the strap lying in the scene. The strap has no
+/// grips of its own, so nothing in the game lets a hand hold it.
 /// Here: grip it near the hanging strap and hold. The sling lifts and tightens
 /// as you pull; let go and it sets down where the strap points.
 /// </summary>
@@ -119,9 +118,9 @@ internal static class StrapGrab
             {
                 continue;
             }
-            // Not the fixed end. Holding it pulled the whole frame in with
-            // it. The end you hold determines which side lifts, so the same
-            // strap is gripped to lift the other half of the pouch.
+            // Not the fixed ends: holding one pulled the whole gun in with
+            // it. The point you hold determines which side lifts, so the same
+            // strap is gripped to lift either end of the gun.
             for (int i = 1; i < Sling.N - 1; i++)
             {
                     float d = Vector3.Distance(s.P[i], at);
