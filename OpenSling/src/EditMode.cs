@@ -18,7 +18,7 @@ internal static class EditMode
     private static float _nextCheck;
     private static FunctionElement _label;
     private static EnumElement _mode, _style, _swivels, _attach;
-    private static FloatElement _ff, _fu, _bf, _bu, _len, _width, _rollF, _rollB;
+    private static FloatElement _frontForward, _frontUp, _backForward, _backUp, _length, _width, _rollF, _rollB;
     private static string _heldBarcode = "";
 
     internal static void Build(Page root)
@@ -36,15 +36,15 @@ internal static class EditMode
             v => Change(c => c.Mode = (SlingMode)v));
         _style = page.CreateEnum("Style", Color.yellow, SlingStyle.Default,
             v => Change(c => c.Style = (SlingStyle)v));
-        _ff = page.CreateFloat("Front Forward/Back", Color.green, 0f, 0.01f, -0.5f, 0.5f,
+        _frontForward = page.CreateFloat("Front Forward/Back", Color.green, 0f, 0.01f, -0.5f, 0.5f,
             v => Change(c => c.FrontForward = v));
-        _fu = page.CreateFloat("Front Up/Down", Color.green, 0f, 0.005f, -0.3f, 0.3f,
+        _frontUp = page.CreateFloat("Front Up/Down", Color.green, 0f, 0.005f, -0.3f, 0.3f,
             v => Change(c => c.FrontUp = v));
-        _bf = page.CreateFloat("Back Forward/Back", Color.red, 0f, 0.01f, -0.5f, 0.5f,
+        _backForward = page.CreateFloat("Back Forward/Back", Color.red, 0f, 0.01f, -0.5f, 0.5f,
             v => Change(c => c.BackForward = v));
-        _bu = page.CreateFloat("Back Up/Down", Color.red, 0f, 0.005f, -0.3f, 0.3f,
+        _backUp = page.CreateFloat("Back Up/Down", Color.red, 0f, 0.005f, -0.3f, 0.3f,
             v => Change(c => c.BackUp = v));
-        _len = page.CreateFloat("Sling Length", Color.magenta, 1f, 0.05f, 0.3f, 4f,
+        _length = page.CreateFloat("Sling Length", Color.magenta, 1f, 0.05f, 0.3f, 4f,
             v => Change(c => c.Length = v));
         _width = page.CreateFloat("Sling Width (m)", Color.magenta, GunConfig.DefaultWidth, 0.002f, 0.012f, 0.07f,
             v => Change(c => c.Width = v));
@@ -104,11 +104,11 @@ internal static class EditMode
         {
             if (_mode != null) _mode.Value = c.Mode;
             if (_style != null) _style.Value = c.Style;
-            if (_ff != null) _ff.Value = c.FrontForward;
-            if (_fu != null) _fu.Value = c.FrontUp;
-            if (_bf != null) _bf.Value = c.BackForward;
-            if (_bu != null) _bu.Value = c.BackUp;
-            if (_len != null) _len.Value = c.Length;
+            if (_frontForward != null) _frontForward.Value = c.FrontForward;
+            if (_frontUp != null) _frontUp.Value = c.FrontUp;
+            if (_backForward != null) _backForward.Value = c.BackForward;
+            if (_backUp != null) _backUp.Value = c.BackUp;
+            if (_length != null) _length.Value = c.Length;
             if (_width != null) _width.Value = c.Width;
             if (_rollF != null) _rollF.Value = c.RollFront;
             if (_swivels != null) _swivels.Value = c.Show;
